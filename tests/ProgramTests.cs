@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -24,7 +23,7 @@ namespace SPMExporter.Tests
                     {
                         // Mono's message box form keeps its text in a private field.
                         FieldInfo field = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-                        text = (string)field?.GetValue(form) ?? form.Text;
+                        text = (string)field?.GetValue(form);
                         form.Close();
                     }
                 };
