@@ -77,9 +77,22 @@ namespace SPMExporter
                         RegistryKey reg = app.RedirectClassesKey(true);
                         Assembly assem = Assembly.LoadFile(AssemblyDirectory + @"\" + filename);
                         RegistrationServices regAsm = new RegistrationServices();
-                        // Unlike registration, neither a false result nor success is reported
-                        // here, and the per-user flag is left as it was.
                         bool result = regAsm.UnregisterAssembly(assem);
+                        if (result)
+                        {
+                            // Cleared only on success, so the flag stops claiming a library that
+                            // is no longer registered; a missing key has no flag to clear.
+                            RegistryKey reg1 = Registry.CurrentUser.OpenSubKey(
+                                @"Software\Quatetec\Products\" + app.ProdId, true);
+                            if (reg1 != null)
+                            {
+                                reg1.SetValue("ExporterDllIsRegistered", 0);
+                            }
+                        }
+                        else
+                        {
+                            MessageBox.Show("RegisterDLL unregister failed: returned false");
+                        }
                     }
                     catch (Exception ex)
                     {
