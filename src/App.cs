@@ -91,7 +91,7 @@ namespace SPMExporter
             IntPtr hkey = _getRegistryKeyHandle(reg);
             // After this call, writes aimed at the machine's classes root in this process land in
             // the user's own classes key.
-            long l = RegOverridePredefKey(HKEY_CLASSES_ROOT, hkey);
+            RegOverridePredefKey(HKEY_CLASSES_ROOT, hkey);
             return reg;
         }
 

@@ -34,7 +34,7 @@ namespace SPMExporter
                         }
                         // The redirect must come before registration, or the COM entries would be
                         // written machine-wide.
-                        RegistryKey reg = app.RedirectClassesKey(true);
+                        app.RedirectClassesKey(true);
                         Assembly assem = Assembly.LoadFile(AssemblyDirectory + @"\" + filename);
                         RegistrationServices regAsm = new RegistrationServices();
                         // SetCodeBase records the file's location, so COM can load the library
@@ -74,7 +74,7 @@ namespace SPMExporter
                     {
                         // Unregistration is redirected too so it removes the per-user entries that
                         // registration wrote.
-                        RegistryKey reg = app.RedirectClassesKey(true);
+                        app.RedirectClassesKey(true);
                         Assembly assem = Assembly.LoadFile(AssemblyDirectory + @"\" + filename);
                         RegistrationServices regAsm = new RegistrationServices();
                         bool result = regAsm.UnregisterAssembly(assem);
