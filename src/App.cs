@@ -85,17 +85,17 @@ namespace SPMExporter
 
         public RegistryKey RedirectClassesKey(bool bWriteable)
         {
-            string sRegEnterpriseKey = @"Software\Classes";
+            string sClassesKey = @"Software\Classes";
             // Returns null when the user has no classes key, and the handle lookup then fails.
-            RegistryKey reg = Registry.CurrentUser.OpenSubKey(sRegEnterpriseKey, bWriteable);
-            IntPtr hkey = _getRegistryKeyHandle(reg);
+            RegistryKey reg = Registry.CurrentUser.OpenSubKey(sClassesKey, bWriteable);
+            IntPtr hkey = GetRegistryKeyHandle(reg);
             // After this call, writes aimed at the machine's classes root in this process land in
             // the user's own classes key.
             RegOverridePredefKey(HKEY_CLASSES_ROOT, hkey);
             return reg;
         }
 
-        private IntPtr _getRegistryKeyHandle(RegistryKey registryKey)
+        private IntPtr GetRegistryKeyHandle(RegistryKey registryKey)
         {
             // RegistryKey exposes no raw handle, so the private "hkey" field is read by
             // reflection.
