@@ -45,14 +45,14 @@ namespace SPMExporter
                         // Recorded only when registration reports success; a false result or
                         // exception leaves the flag untouched.
                         String sRegEnterpriseKey = @"Software\Quatetec\Products\" + app.ProdId;
-                        RegistryKey reg1 = Registry.CurrentUser.OpenSubKey(sRegEnterpriseKey,
+                        RegistryKey productKey = Registry.CurrentUser.OpenSubKey(sRegEnterpriseKey,
                             true);
-                        if (reg1 == null)
+                        if (productKey == null)
                         {
                             // CreateSubKey opens the key writable whether it is new or exists.
-                            reg1 = Registry.CurrentUser.CreateSubKey(sRegEnterpriseKey);
+                            productKey = Registry.CurrentUser.CreateSubKey(sRegEnterpriseKey);
                         }
-                        reg1.SetValue("ExporterDllIsRegistered", 1);
+                        productKey.SetValue("ExporterDllIsRegistered", 1);
                         }
                         else
                         {
@@ -82,11 +82,11 @@ namespace SPMExporter
                         {
                             // Cleared only on success, so the flag stops claiming a library that
                             // is no longer registered; a missing key has no flag to clear.
-                            RegistryKey reg1 = Registry.CurrentUser.OpenSubKey(
+                            RegistryKey productKey = Registry.CurrentUser.OpenSubKey(
                                 @"Software\Quatetec\Products\" + app.ProdId, true);
-                            if (reg1 != null)
+                            if (productKey != null)
                             {
-                                reg1.SetValue("ExporterDllIsRegistered", 0);
+                                productKey.SetValue("ExporterDllIsRegistered", 0);
                             }
                         }
                         else
